@@ -45,7 +45,8 @@ public class InstallerTests
     }
 
     static T Field<T>(string name) { return (T)installer.GetField(name, Private).GetValue(window); }
-    static bool Click(string name) { var button = Field<Button>(name); button.BeginInvoke(new Action(button.PerformClick)); return true; }
+    static bool Press(Button button) { button.BeginInvoke(new Action(button.PerformClick)); return true; }
+    static bool Click(string name) { return Press(Field<Button>(name)); }
     static Func<bool> Start(string image) { return () => { Field<TextBox>("iso").Text = image; return Click("install"); }; }
     static bool Done() { return Field<bool>("complete"); }
     static bool Close() { window.Close(); return true; }
@@ -102,7 +103,7 @@ public class InstallerTests
         {
             if (top == window) return false;
             top.Controls.OfType<ComboBox>().First(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = image;
-            var open = (Button)top.AcceptButton; open.BeginInvoke(new Action(open.PerformClick)); return true;
+            return Press((Button)top.AcceptButton);
         }, () => top == window && (chosen = Field<TextBox>("iso").Text) != "", Close);
         Assert.Equal(image, chosen);
     }
